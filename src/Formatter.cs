@@ -404,6 +404,17 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 			GetRange(dstRow, _beginningColumnIndex, (dstRow + numberOfRows) - 1, (_beginningColumnIndex + numberOfColumns) - 1).Value2 = exportCache;
 		}
 
+		/// <summary>
+		/// Makes room for numberOfRows rows from the template body row down: numberOfRows - 1
+		/// rows are inserted under it, each formatted as the row above, so that what the template
+		/// holds under the body moves down instead of being overwritten.
+		/// </summary>
+		private void CloneRows(Range range, int numberOfRows)
+		{
+			if (numberOfRows < 2) return;
+			GetRange(range.Row + 1, range.Column, range.Row + numberOfRows - 1, range.Column).EntireRow.Insert(XlInsertShiftDirection.xlShiftDown, XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
+		}
+
 		private IOrderedEnumerable<MatrixCell> GetSampleDataForCellFormatting(List<RowInformation> rows)
 		{
 			if (rows == null) throw new ArgumentException("rows can't be null", "rows");
