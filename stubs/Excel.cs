@@ -91,9 +91,9 @@ namespace Microsoft.Office.Interop.Excel
 	public class Workbooks : List<_Workbook>
 	{
 		// Opening reads the file into memory, so it is left untouched whatever the options.
-		public _Workbook Open(string Filename, params object[] options)
+		public _Workbook Open(string fileName, params object[] options)
 		{
-			var workbook = new _Workbook(this, new XLWorkbook(Filename));
+			var workbook = new _Workbook(this, new XLWorkbook(fileName));
 			Add(workbook);
 			return workbook;
 		}
@@ -117,9 +117,9 @@ namespace Microsoft.Office.Interop.Excel
 		public Dictionary<int, Worksheet> Worksheets { get; }
 
 		// Unlike ClosedXML's own SaveAs, as Excel does, this makes no missing folder.
-		public void SaveAs(object Filename, params object[] options)
+		public void SaveAs(object fileName, params object[] options)
 		{
-			using (var stream = File.Create((string)Filename)) _book.SaveAs(stream);
+			using (var stream = File.Create((string)fileName)) _book.SaveAs(stream);
 		}
 
 		// Closes without saving: the plug-in asks for that, or has just saved.
@@ -232,16 +232,16 @@ namespace Microsoft.Office.Interop.Excel
 		/// <summary>
 		/// The first cell, row by row, whose value holds the text; null where none does.
 		/// </summary>
-		public Range Find(object What, params object[] options)
+		public Range Find(object what, params object[] options)
 		{
-			IXLCell cell = _range.CellsUsed().FirstOrDefault(c => c.GetString().Contains((string)What));
+			IXLCell cell = _range.CellsUsed().FirstOrDefault(c => c.GetString().Contains((string)what));
 			return cell == null ? null : new Range(cell.AsRange());
 		}
 
 		/// <summary>
 		/// Inserts as many whole rows as this range has above it, each formatted as the row above.
 		/// </summary>
-		public void Insert(XlInsertShiftDirection Shift, XlInsertFormatOrigin CopyOrigin)
+		public void Insert(XlInsertShiftDirection shift, XlInsertFormatOrigin copyOrigin)
 		{
 			_range.Worksheet.Row(Row - 1).InsertRowsBelow(_range.LastCell().Address.RowNumber - Row + 1);
 		}
