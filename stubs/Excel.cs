@@ -203,9 +203,10 @@ namespace Microsoft.Office.Interop.Excel
 			set
 			{
 				var values = value as object[,];
+				int row = Row, column = Column;
 				foreach (IXLCell cell in _range.Cells())
 				{
-					object cellValue = values == null ? value : values[cell.Address.RowNumber - Row, cell.Address.ColumnNumber - Column];
+					object cellValue = values == null ? value : values[cell.Address.RowNumber - row, cell.Address.ColumnNumber - column];
 					cell.Value = cellValue is string text && cell.Style.NumberFormat.Format != "@" && double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double number) ? number : XLCellValue.FromObject(cellValue);
 				}
 			}
