@@ -143,8 +143,8 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 			}
 			catch (Exception ex)
 			{
-				// Failures here are logged and not rethrown, so Export returns normally. The
-				// workbook is closed unsaved and the application reference is dropped.
+				// Failures here are logged, the workbook is closed unsaved and the application
+				// reference is dropped. The exception then goes on to Export's caller.
 				RFLogger.LogError(ex);
 
 				if (_xlsBook != null)
@@ -154,6 +154,7 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 					_xlsBook = null;
 					_xlsApp = null;
 				}
+				throw;
 			}
 		}
 
@@ -253,6 +254,13 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 
 			foreach (MatrixCell cell in headerMatrix)
 			{
+				// A header that a negative indent moves left of column A is dropped, as its body
+				// cells are.
+				if (xlsColumn < 1)
+				{
+					xlsColumn++;
+					continue;
+				}
 				rng = GetCell(xlsRow, xlsColumn++);
 				rng.Value2 = cell.Content;
 			}
@@ -312,7 +320,8 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 						{
 							// xlsCol tracks the next free column including spans, while
 							// getXlsColToHere counts the cells visited. Empty cells advance both.
-							int xlsCol = indentP13 && _columnExcelGroupHeaderP13Indent ? 1 : 0;
+							int p13Indent = indentP13 && _columnExcelGroupHeaderP13Indent ? 1 : 0;
+							int xlsCol = p13Indent;
 							int getXlsColToHere = 0;
 
 							foreach (MatrixCell col in reportRow.Cells)
@@ -338,8 +347,9 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 								else if (col.ColumnIndex.HasValue && col.ColumnIndex.Value >= getXlsColToHere)
 								{
 									// A ColumnIndex at or past the visited count jumps straight to
-									// that column, leaving any skipped columns empty.
-									attachHereInRange = xlsCol = col.ColumnIndex.Value;
+									// that column, after the P13 indent, leaving any skipped columns
+									// empty.
+									attachHereInRange = xlsCol = p13Indent + col.ColumnIndex.Value;
 								}
 								else attachHereInRange = getXlsColToHere;
 
@@ -391,6 +401,9 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 
 								// add to the column any additional columns that spans this one
 								if (cell.ColumnSpan.HasValue && (cell.ColumnSpan.Value > 1 && cell.TxtAlign == TextAlignment.Right)) indexInExpectedSpreadsheet = indexInExpectedSpreadsheet + cell.ColumnSpan.Value - 1;
+								// A cell that a negative indent moves left of the body's first
+								// column is dropped, as in Body rows.
+								if (indexInExpectedSpreadsheet < 0) continue;
 
 								GetCell(dstRow + rangeRowIndex, _beginningColumnIndex + indexInExpectedSpreadsheet).HorizontalAlignment = cell.TxtAlign.ToExcel();
 								exportCache[rangeRowIndex, indexInExpectedSpreadsheet] = cell.Content;
@@ -461,6 +474,12 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 		{
 			List<MatrixCell> cells = matrixCells.ToList();
 			int fromColumnIndex = _beginningColumnIndex + _numberOfColumnsToIndent;
+			// Formats that a negative indent moves left of column A are dropped, as the cells are.
+			if (fromColumnIndex < 1)
+			{
+				cells = cells.Skip(1 - fromColumnIndex).ToList();
+				fromColumnIndex = 1;
+			}
 			// Formats go to consecutive columns in sample order. A ColumnIndex with no sample does
 			// not leave a gap, so later formats move one column left.
 			int toColumnIndex = fromColumnIndex - 1 + cells.Count();

@@ -134,9 +134,9 @@ namespace Tests
 		}
 
 		[Fact]
-		public void AFailedSaveIsLoggedAndTheWorkbookClosedUnsaved()
+		public void AFailedSaveIsLoggedRethrownAndTheWorkbookClosedUnsaved()
 		{
-			_excelApplication.Export(Workspace(), Path.Combine(_folder, "no folder", "out.xlsx"));
+			Assert.Throws<DirectoryNotFoundException>(() => _excelApplication.Export(Workspace(), Path.Combine(_folder, "no folder", "out.xlsx")));
 
 			Assert.Contains("DirectoryNotFoundException", _log.ToString());
 			Assert.Empty(ComRegistration.RunningExcel.Workbooks);
@@ -163,9 +163,20 @@ namespace Tests
 			Assert.Equal(new[] { "Apple", "1234.5", "1244.5" }, new[] { "C10", "D10", "D12" }.Select(a => sheet.Cell(a).GetString()));
 
 			workspace.ExcelDetailIndent = -1;
+			workspace.ReportPageDataItems.Add(Item(ContentTypes.BodyValue, "Total", 3, 0));
 			sheet = Export(workspace);
 			Assert.Equal(new[] { "Item", "Amount" }, new[] { "A8", "B8" }.Select(a => sheet.Cell(a).GetString()));
-			Assert.Equal(new[] { "1234.5", "0.25" }, new[] { "B10", "C10" }.Select(a => sheet.Cell(a).GetString()));
+			Assert.Equal(new[] { "1234.5", "0.25", "1244.5" }, new[] { "B10", "C10", "B12" }.Select(a => sheet.Cell(a).GetString()));
+
+			// With the tables in column A, what the indent moves left of it is dropped.
+			using (var book = new XLWorkbook(Path.Combine(_folder, "Template.xlsx")))
+			{
+				book.Worksheet(1).Range("A8:A10").Delete(XLShiftDeletedCells.ShiftCellsLeft);
+				book.Save();
+			}
+			sheet = Export(workspace);
+			Assert.Equal(new[] { "Amount", "1234.5", "1244.5" }, new[] { "A8", "A10", "A12" }.Select(a => sheet.Cell(a).GetString()));
+			Assert.Equal("$#,##0.00;[Red]($#,##0.00)", sheet.Cell("A10").Style.NumberFormat.Format);
 		}
 
 		[Fact]
