@@ -288,7 +288,7 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 
 			if (!grouped.Any()) return;
 
-			var actualRows = _dataSourceObject.Cells.Where(i => i.ContentType == ContentTypes.ReportHeader).OrderBy(i => i.ColumnIndex);
+			var reportHeaderColumns = _dataSourceObject.Cells.Where(i => i.ContentType == ContentTypes.ReportHeader).OrderBy(i => i.ColumnIndex);
 			var sampleDataForCellFormatting = this.GetSampleDataForCellFormatting(grouped);
 			// Alignment and number formats are set on the template body row before CloneRows runs.
 			if (sampleDataForCellFormatting != null) this.ResetDetailCellsFormat(rng.Row, sampleDataForCellFormatting);
@@ -319,17 +319,17 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 					case ContentTypes.GroupHeader:
 						{
 							// xlsCol tracks the next free column including spans, while
-							// getXlsColToHere counts the cells visited. Empty cells advance both.
+							// cellsVisited counts cells only. Empty cells advance both.
 							int p13Indent = indentP13 && _columnExcelGroupHeaderP13Indent ? 1 : 0;
 							int xlsCol = p13Indent;
-							int getXlsColToHere = 0;
+							int cellsVisited = 0;
 
 							foreach (MatrixCell col in reportRow.Cells)
 							{
 								if (String.IsNullOrEmpty(col.Content))
 								{
 									xlsCol++;
-									getXlsColToHere++;
+									cellsVisited++;
 									continue;
 								}
 
@@ -344,19 +344,19 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 									xlsCol += col.ColumnSpan.Value - 1;
 									if (col.TxtAlign == TextAlignment.Right) attachHereInRange = xlsCol;
 								}
-								else if (col.ColumnIndex.HasValue && col.ColumnIndex.Value >= getXlsColToHere)
+								else if (col.ColumnIndex.HasValue && col.ColumnIndex.Value >= cellsVisited)
 								{
 									// A ColumnIndex at or past the visited count jumps straight to
 									// that column, after the P13 indent, leaving any skipped columns
 									// empty.
 									attachHereInRange = xlsCol = p13Indent + col.ColumnIndex.Value;
 								}
-								else attachHereInRange = getXlsColToHere;
+								else attachHereInRange = cellsVisited;
 
 								GetCell(dstRow + rangeRowIndex, _beginningColumnIndex + attachHereInRange).HorizontalAlignment = col.TxtAlign.ToExcel();
 								exportCache[rangeRowIndex, attachHereInRange] = col.Content;
 								xlsCol++;
-								getXlsColToHere++;
+								cellsVisited++;
 							}
 							break;
 						}
@@ -396,7 +396,7 @@ namespace VALNEVIK.Huxley.RF.Extension.Export.Excel
 								// ReportHeader columns to the left of this cell do not occupy
 								// spreadsheet columns. For example, with ColumnIndex 5, indent 1
 								// and two such headers below 5, the target is column 4.
-								var columnsToRemove = actualRows.Where(i => i.ColumnIndex.HasValue && i.ColumnIndex.Value < cellOriginalColumnIndex);
+								var columnsToRemove = reportHeaderColumns.Where(i => i.ColumnIndex.HasValue && i.ColumnIndex.Value < cellOriginalColumnIndex);
 								indexInExpectedSpreadsheet = indexInExpectedSpreadsheet - columnsToRemove.Count();
 
 								// add to the column any additional columns that spans this one
